@@ -22,19 +22,19 @@ public sealed class UpdateManifest
                 throw new InvalidDataException("Remove the leading backslash before #delete in the manifest.");
             if (line.StartsWith("#delete-dir|", StringComparison.OrdinalIgnoreCase))
             {
-                string[] parts = line.Split('|', StringSplitOptions.TrimEntries);
+                string[] parts = line.Split('|').Select(part => part.Trim()).ToArray();
                 if (parts.Length != 3) throw new InvalidDataException("Use #delete-dir|old-local-directory|replacement-local-path");
                 manifest.DirectoryDeletes.Add(new DeleteFile(parts[1], parts[2]));
             }
             else if (line.StartsWith("#delete|", StringComparison.OrdinalIgnoreCase))
             {
-                string[] parts = line.Split('|', StringSplitOptions.TrimEntries);
+                string[] parts = line.Split('|').Select(part => part.Trim()).ToArray();
                 if (parts.Length != 3) throw new InvalidDataException("Use #delete|old-local-path|replacement-local-path");
                 manifest.Deletes.Add(new DeleteFile(parts[1], parts[2]));
             }
             else if (line.Length > 0 && !line.StartsWith('#'))
             {
-                string[] parts = line.Split('|', StringSplitOptions.TrimEntries);
+                string[] parts = line.Split('|').Select(part => part.Trim()).ToArray();
                 if (parts.Length != 2 || string.IsNullOrWhiteSpace(parts[1]))
                     throw new InvalidDataException("Invalid manifest line: " + line);
                 manifest.Files.Add(new UpdateFile(parts[0], parts[1]));

@@ -28,9 +28,11 @@ public class UpdaterForm : Form
         {
         }
     }
-    private const string BASE_URL =
+    private readonly string BASE_URL =
+        Environment.GetEnvironmentVariable("UPDATER_BASE_URL") ??
         "https://starfall.example/files";
-    private const string FALLBACK_URL =
+    private readonly string FALLBACK_URL =
+        Environment.GetEnvironmentVariable("UPDATER_FALLBACK_URL") ??
         "http://203.0.113.10/files";
 
     private const string GAME_EXE =
@@ -826,7 +828,7 @@ public class UpdaterForm : Form
         string url)
     {
         if (!url.StartsWith(
-            "https://starfall.example/files/",
+            BASE_URL + "/",
             StringComparison.Ordinal))
         {
             throw new ArgumentException(
@@ -857,8 +859,7 @@ public class UpdaterForm : Form
                 response.Dispose();
                 throw new HttpRequestException(
                     $"Update server returned HTTP {(int)status}.",
-                    null,
-                    status);
+                    null);
             }
             catch (Exception ex)
                 when (endpoint == url &&
