@@ -116,4 +116,34 @@ public class UpdaterFormTests
         Assert.Empty(Directory.GetFiles(setup.Game));
         Assert.False(GameSetup.Get<Label>(form, "playButton").Enabled);
     }
+
+    [Fact]
+    public void PlayStartsTheGameFromTheGameFolderAndCloses()
+    {
+        using var setup = new GameSetup(Path.Combine(GameSetup.STUBS, "server"));
+        using var form = setup.NewForm();
+        GameSetup.ShowAndUpdate(form);
+        var play = GameSetup.Get<Label>(form, "playButton");
+
+        // Without the game, the launcher says so and stays open.
+        Assert.Single(GameSetup.PumpUntil(() => GameSetup.Click(play), () => true));
+        Assert.False(form.IsDisposed);
+
+        File.Copy(Path.Combine(GameSetup.STUBS, "ragexe.exe"), setup.GameFile("ragexe.exe"));
+        GameSetup.PumpUntil(() => GameSetup.Click(play), () => form.IsDisposed);
+        string record = setup.GameFile("ragexe-started.txt");
+        GameSetup.PumpUntil(() => { }, () => File.Exists(record));
+        Assert.Equal("ragexe.exe started in " + setup.Game, File.ReadAllText(record).Trim());
+    }
+
+    [Theory]
+    [InlineData("closeButton")]
+    [InlineData("windowCloseButton")]
+    public void CloseAndXCloseTheWindow(string button)
+    {
+        using var setup = new GameSetup(Path.Combine(GameSetup.STUBS, "server"));
+        using var form = setup.NewForm();
+        GameSetup.ShowAndUpdate(form);
+        GameSetup.PumpUntil(() => GameSetup.Click(GameSetup.Get<Label>(form, button)), () => form.IsDisposed);
+    }
 }
