@@ -468,7 +468,6 @@ public class UpdaterForm : Form
                 UPDATER_REMOTE_EXE;
 
             string currentExe =
-                Environment.ProcessPath ??
                 Application.ExecutablePath;
 
             string newExe =
