@@ -16,6 +16,7 @@ public sealed class GameSetup : IDisposable
 {
     public static readonly string STUBS = Path.GetFullPath(Path.Combine(
         AppContext.BaseDirectory, "..", "..", "..", "..", "..", "stubs"));
+    public static readonly string STUB_SERVER = Path.Combine(STUBS, "server");
     public const string DEAD_URL = "http://127.0.0.1:1";
 
     public readonly string Root = Path.Combine(

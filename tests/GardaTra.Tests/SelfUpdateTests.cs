@@ -54,7 +54,7 @@ public class SelfUpdateTests
     [Fact]
     public void NewerVersionDownloadsTheLauncherBesideItsExeAndWritesTheReplacementBatch()
     {
-        using var setup = new GameSetup(Path.Combine(GameSetup.STUBS, "server"));
+        using var setup = new GameSetup(GameSetup.STUB_SERVER);
         File.WriteAllText(Path.Combine(setup.Served, "updater_version.txt"), "9.9.9");
         File.WriteAllText(Path.Combine(setup.Served, "Starfall Saga.exe"), "new launcher");
 
@@ -71,7 +71,7 @@ public class SelfUpdateTests
     [Fact]
     public void SameVersionDownloadsNoLauncherAndUpdatesTheGame()
     {
-        using var setup = new GameSetup(Path.Combine(GameSetup.STUBS, "server"));
+        using var setup = new GameSetup(GameSetup.STUB_SERVER);
         File.WriteAllText(Path.Combine(setup.Served, "Starfall Saga.exe"), "new launcher");
 
         string temp = RunLauncher(setup);

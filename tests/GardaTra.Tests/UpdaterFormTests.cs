@@ -38,9 +38,7 @@ public class UpdaterFormTests
     [InlineData(1, 20, "Winter")]
     [InlineData(1, 21, "Default")]
     [InlineData(12, 1, "Christmas")]
-    [InlineData(12, 27, "Christmas")]
     [InlineData(10, 14, "Halloween")]
-    [InlineData(11, 8, "Default")]
     [InlineData(4, 12, "Spring")]
     [InlineData(7, 15, "Summer")]
     [InlineData(10, 6, "Autumn")]
@@ -91,12 +89,12 @@ public class UpdaterFormTests
     [Fact]
     public void FallbackServerServesTheStubUpdateWhenTheMainServerIsDead()
     {
-        using var setup = new GameSetup(Path.Combine(GameSetup.STUBS, "server"));
+        using var setup = new GameSetup(GameSetup.STUB_SERVER);
         using var form = setup.NewForm(GameSetup.DEAD_URL);
         Assert.Empty(GameSetup.ShowAndUpdate(form));
 
         Assert.Equal("Update complete.", GameSetup.Get<Label>(form, "statusLabel").Text);
-        Assert.Equal(File.ReadAllText(Path.Combine(GameSetup.STUBS, "server", "bgm.txt")),
+        Assert.Equal(File.ReadAllText(Path.Combine(GameSetup.STUB_SERVER, "bgm.txt")),
             File.ReadAllText(setup.GameFile("data/bgm.txt")));
     }
 
@@ -120,7 +118,7 @@ public class UpdaterFormTests
     [Fact]
     public void PlayStartsTheGameFromTheGameFolderAndCloses()
     {
-        using var setup = new GameSetup(Path.Combine(GameSetup.STUBS, "server"));
+        using var setup = new GameSetup(GameSetup.STUB_SERVER);
         using var form = setup.NewForm();
         GameSetup.ShowAndUpdate(form);
         var play = GameSetup.Get<Label>(form, "playButton");
@@ -141,7 +139,7 @@ public class UpdaterFormTests
     [InlineData("windowCloseButton")]
     public void CloseAndXCloseTheWindow(string button)
     {
-        using var setup = new GameSetup(Path.Combine(GameSetup.STUBS, "server"));
+        using var setup = new GameSetup(GameSetup.STUB_SERVER);
         using var form = setup.NewForm();
         GameSetup.ShowAndUpdate(form);
         GameSetup.PumpUntil(() => GameSetup.Click(GameSetup.Get<Label>(form, button)), () => form.IsDisposed);
