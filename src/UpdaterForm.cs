@@ -987,7 +987,7 @@ public class UpdaterForm : Form
                 continue;
 
             string[] parts =
-                Regex.Split(line, @"\s+");
+                new Regex(@"\s+").Split(line, 2);
 
             if (parts.Length < 2)
                 continue;

@@ -65,11 +65,11 @@ public class UpdaterFormTests
     {
         using var setup = new GameSetup();
         setup.Serve("updater_version.txt", "1.0.5");
-        setup.Serve("new.grf", "new data");
+        setup.Serve("new data.grf", "new data"); // a name with a space
         setup.Serve("changed.txt", "fresh");
         setup.Serve("kept.txt", "current");
         File.Delete(Path.Combine(setup.Served, "kept.txt")); // a download of it would fail
-        setup.Manifest("# comment", "data/new.grf|new.grf", "changed.txt|changed.txt",
+        setup.Manifest("# comment", "data/new.grf|new data.grf", "changed.txt|changed.txt",
             "kept.txt|kept.txt", "#delete|old.grf|data/new.grf");
         File.WriteAllText(setup.GameFile("changed.txt"), "stale");
         File.WriteAllText(setup.GameFile("kept.txt"), "current");
