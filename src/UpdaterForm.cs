@@ -495,6 +495,32 @@ public class UpdaterForm : Form
                     "The new updater executable was not downloaded correctly.");
             }
 
+            string checksumFile =
+                Path.GetTempFileName();
+
+            await DownloadFileAsync(
+                $"{BASE_URL}/checksums.txt?t={Guid.NewGuid():N}",
+                checksumFile,
+                false);
+
+            LoadChecksums(checksumFile).TryGetValue(
+                UPDATER_REMOTE_EXE,
+                out string? remoteHash);
+
+            File.Delete(checksumFile);
+
+            if (remoteHash == null ||
+                !CalculateMD5(newExe).Equals(
+                    remoteHash,
+                    StringComparison.OrdinalIgnoreCase))
+            {
+                File.Delete(newExe);
+
+                throw new Exception(
+                    "Checksum verification failed for " +
+                    UPDATER_REMOTE_EXE);
+            }
+
             StartSelfReplacement(currentExe, newExe);
 
             return true;

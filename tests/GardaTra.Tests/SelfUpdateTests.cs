@@ -56,7 +56,7 @@ public class SelfUpdateTests
     {
         using var setup = new GameSetup(GameSetup.STUB_SERVER);
         File.WriteAllText(Path.Combine(setup.Served, "updater_version.txt"), "9.9.9");
-        File.WriteAllText(Path.Combine(setup.Served, "Starfall Saga.exe"), "new launcher");
+        setup.Serve("Starfall Saga.exe", "new launcher");
 
         string temp = RunLauncher(setup);
 
@@ -68,11 +68,15 @@ public class SelfUpdateTests
         Assert.Contains($"set \"WORK_DIR={setup.Game}\"", batch);
     }
 
-    [Fact]
-    public void SameVersionDownloadsNoLauncherAndUpdatesTheGame()
+    [Theory]
+    [InlineData("1.0.5", "new launcher")]
+    [InlineData("9.9.9", "other launcher")]
+    public void SameVersionOrAChecksumThatDiffersKeepsNoLauncherAndUpdatesTheGame(
+        string version, string checksumOf)
     {
         using var setup = new GameSetup(GameSetup.STUB_SERVER);
-        File.WriteAllText(Path.Combine(setup.Served, "Starfall Saga.exe"), "new launcher");
+        File.WriteAllText(Path.Combine(setup.Served, "updater_version.txt"), version);
+        setup.Serve("Starfall Saga.exe", "new launcher", checksumOf);
 
         string temp = RunLauncher(setup);
 
