@@ -498,16 +498,23 @@ public class UpdaterForm : Form
             string checksumFile =
                 Path.GetTempFileName();
 
-            await DownloadFileAsync(
-                $"{BASE_URL}/checksums.txt?t={Guid.NewGuid():N}",
-                checksumFile,
-                false);
+            string? remoteHash;
 
-            LoadChecksums(checksumFile).TryGetValue(
-                UPDATER_REMOTE_EXE,
-                out string? remoteHash);
+            try
+            {
+                await DownloadFileAsync(
+                    $"{BASE_URL}/checksums.txt?t={Guid.NewGuid():N}",
+                    checksumFile,
+                    false);
 
-            File.Delete(checksumFile);
+                LoadChecksums(checksumFile).TryGetValue(
+                    UPDATER_REMOTE_EXE,
+                    out remoteHash);
+            }
+            finally
+            {
+                File.Delete(checksumFile);
+            }
 
             if (remoteHash == null ||
                 !CalculateMD5(newExe).Equals(
