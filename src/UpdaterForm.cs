@@ -339,14 +339,14 @@ public class UpdaterForm : Form
     {
         int month = date.Month;
         int day = date.Day;
-        int numberic = month * 100 + day;
+        int monthDay = month * 100 + day;
 
-        if (numberic >= 1228 || numberic <= 120) return "Winter";
-        if (numberic >= 1201 && numberic <= 1227) return "Christmas";
-        if (numberic >= 1014 && numberic <= 1107) return "Halloween";
-        if (numberic >= 322 && numberic <= 412) return "Spring";
-        if (numberic >= 615 && numberic <= 715) return "Summer";
-        if (numberic >= 915 && numberic <= 1006) return "Autumn";
+        if (monthDay >= 1228 || monthDay <= 120) return "Winter";
+        if (monthDay >= 1201 && monthDay <= 1227) return "Christmas";
+        if (monthDay >= 1014 && monthDay <= 1107) return "Halloween";
+        if (monthDay >= 322 && monthDay <= 412) return "Spring";
+        if (monthDay >= 615 && monthDay <= 715) return "Summer";
+        if (monthDay >= 915 && monthDay <= 1006) return "Autumn";
 
         return "Default";
     }
