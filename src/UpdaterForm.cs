@@ -791,7 +791,7 @@ public class UpdaterForm : Form
         }
 
         statusLabel.Text =
-            $"Downloading " +
+            "Downloading " +
             $"({currentFile}/{totalFiles}): " +
             file.RemoteName;
 
